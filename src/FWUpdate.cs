@@ -382,8 +382,8 @@ namespace Keysight.FWUpdate
                 //Try to connect to an IP address or a hostname
                 if (IO.IsIPAddress(connectionAddress))
                 {
-                    // This uses the instrument object made by an earlier Connect call;
-                    // ConnectInstrument never creates one itself.
+                    // This uses the instrument object made by LoadFirmwarePackage or by an
+                    // earlier Connect call; ConnectInstrument never creates one itself.
                     InstrumentInfo.ModelNumber = instrument.Connect(TCPIPPreference.IPAddress, connectionAddress);
                 }
                 else
@@ -748,6 +748,9 @@ namespace Keysight.FWUpdate
                 throw new Exception(errorMsg);
             }
 
+            // An instrument made by an earlier Connect stays, with its connection
+            if (instrument == null) { instrument = (Instrument)Activator.CreateInstance(instrumentType); }
+
             //Set the firmware package
             FirmwareFile.FrontPanelUpdateSupported = instrument.ableToUpdateViaFrontUSB;
         }
@@ -845,8 +848,8 @@ namespace Keysight.FWUpdate
 
                 //Convert the result to what the library is expecting
                 if (results == 0) { FirmwareCompareStatus = CompareReturn.SAME; }
-                else if (results > 0) { FirmwareCompareStatus = CompareReturn.IMAGE_NEWER; }
-                else { FirmwareCompareStatus = CompareReturn.IMAGE_OLDER; }
+                else if (results > 0) { FirmwareCompareStatus = CompareReturn.NEWER; }
+                else { FirmwareCompareStatus = CompareReturn.OLDER; }
             }
             catch (Exception)
             {

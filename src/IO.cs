@@ -135,8 +135,8 @@ namespace Keysight.FWUpdate
 			}
 			else if (Info.Library == IOLibrary.Sockets)
 			{
-				// AUTO_FAVORIP dials Info.IP. Any other preference dials Info.Hostname.
-				String connectionString = ((info.TCPIPPreference == TCPIPPreference.AUTO_FAVORIP) ? Info.IP : Info.Hostname);
+				// IPAddress dials Info.IP. Any other preference dials Info.Hostname.
+				String connectionString = ((info.TCPIPPreference == TCPIPPreference.IPAddress) ? Info.IP : Info.Hostname);
 
 				String ip, hostname;
 				// resolveIPToHostname is passed as false, so dialing by IP leaves Hostname empty.
@@ -640,7 +640,7 @@ namespace Keysight.FWUpdate
 		/// Keeps reading SYST:ERR? until a reply starts with "+0,", the empty-queue reply. If the
 		/// instrument never sends that reply, the loop does not end.
 		/// </summary>
-		public Boolean clearErrors(bool quiet)
+		public Boolean clearErrors(bool quiet = false)
 		{
 			String result = "";
 			while (!result.StartsWith("+0,"))
