@@ -188,8 +188,8 @@ namespace Keysight.FWUpdate
 
             //Set our local filenames
             BuildXmlPath = Path.Combine(WorkingDir, "build.xml");
-            // Both paths are fixed names inside the unique folder; CleanUpTempFiles and
-            // HandleClosing delete exactly these two files.
+            // Both paths lie inside the unique folder; a UPD package's ImageExtension renames the
+            // image and NkPath follows it, so CleanUpTempFiles and HandleClosing delete these two.
             NkPath = Path.Combine(WorkingDir, "nk.bin");
 
             //Set defaults
@@ -418,6 +418,10 @@ namespace Keysight.FWUpdate
 
             //Validate the firmware and instrument
             ValidateFirmwareAndInstrument();
+
+            //Copy the revisions again, as the validation may have changed them for display
+            InstrumentInfo.FirmwareRevision = instrument.fwRev;
+            FirmwareFile.FirmwareRevision = myHeader.imageRev;
 
             //We made it
             InstrumentInfo.IsValid = true;
@@ -680,6 +684,7 @@ namespace Keysight.FWUpdate
                     {
                         throw new Exception("Unable to read firmware file");
                     }
+                    NkPath = ((Header2)myHeader).nkPath;
                 }
                 catch (Exception ex)
                 {

@@ -416,7 +416,9 @@ namespace Keysight.FWUpdate
             }
             else //File was no good
             {
+                io.Write("DIAG:UPD:STOP");
                    StatusDelegate?.Invoke("--------------------ERROR--------------------\r\n" + "The update file may be corrupted. Please re-try the update." + Environment.NewLine + fverify + Environment.NewLine, -2, io.Info.IP);
+                io.Close();
                 return;
             }
         }

@@ -21,6 +21,10 @@ namespace Keysight.FWUpdate
         private string date;
         private string fwUpdateDefinition;
         private string md5Hash;
+        /// <summary>
+        /// Path of the image once LoadFile has given it the declared extension
+        /// </summary>
+        public string nkPath;
 
         //Constructor
         public Header2()
@@ -100,6 +104,7 @@ namespace Keysight.FWUpdate
                 }
                 reader.Close();
                 reader = null;
+                nkPath = NkPath;
             }
             catch (Exception ex)
             {
