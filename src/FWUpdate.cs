@@ -675,6 +675,8 @@ namespace Keysight.FWUpdate
                 myHeader = new Header2();
                 //Try to remove old files
                 CleanUpTempFiles();
+                // Unpack the image under its first name, whatever an earlier package renamed it to
+                NkPath = Path.Combine(WorkingDir, "nk.bin");
                 //Uncompress the build.xml and 'nk' files
                 try
                 {
