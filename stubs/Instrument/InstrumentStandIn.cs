@@ -122,7 +122,7 @@ namespace StandIn
         /// <summary>
         /// Runs one command line and returns its reply, or null for a command without one.
         /// </summary>
-        public string Execute(string line)
+        private string Execute(string line)
         {
             int space = line.IndexOf(' ');
             string header = space < 0 ? line : line.Substring(0, space);
@@ -144,7 +144,7 @@ namespace StandIn
                 }
                 if (Is(header, "OUTPut?")) { return OutputOn ? "1" : "0"; }
                 if (Is(header, "SYSTem:ERRor?")) { return errors.Count > 0 ? errors.Dequeue() : "+0,\"No error\""; }
-                if (Is(header, "DIAGnostic:UPDate:DIRectory?")) { return Directory; }
+                if (Is(header, "DIAGnostic:UPDate:DIRectory?")) { return UpdateDirectory; }
                 if (Is(header, "DIAGnostic:UPDate:ENABle?")) { return AdminPassword == "" || adminLoggedIn ? "1" : "0"; }
                 if (Is(header, "CALibrate:STATe"))
                 {
@@ -183,7 +183,7 @@ namespace StandIn
             }
         }
 
-        private string Directory => RecoveryImage ? "\\Temp\\Update\\" : "\\Flash\\Update\\";
+        private string UpdateDirectory => RecoveryImage ? "\\Temp\\Update\\" : "\\Flash\\Update\\";
 
         private string BuildXmlElement(string name)
         {
