@@ -165,11 +165,13 @@ namespace Keysight.FWUpdate
 			if (socket != null)
 			{
 				socket.Close();
+				IsConnected = false;
 			}
 			socket = new TcpClient();
 			// BeginConnect has no timeout of its own. Waiting on its handle caps the connect at
 			// connectTimeoutMS.
-			if (!socket.BeginConnect(address, port, null, null).AsyncWaitHandle.WaitOne(connectTimeoutMS, true))
+			IAsyncResult connectResult = socket.BeginConnect(address, port, null, null);
+			if (!connectResult.AsyncWaitHandle.WaitOne(connectTimeoutMS, true))
 			{
 				// Closing the client ends the connect that is still pending.
 				socket.Close();
@@ -180,6 +182,19 @@ namespace Keysight.FWUpdate
 			}
 			else
 			{
+				// The handle also signals a connect that failed, such as a refused one.
+				try
+				{
+					socket.EndConnect(connectResult);
+				}
+				catch (Exception)
+				{
+					socket.Close();
+					if (ThrowExceptions)
+						throw;
+					else
+						return false;
+				}
 				if (IsIPAddress(address))
 				{
 					if (resolveIPToHostname)

@@ -63,6 +63,8 @@ namespace Keysight.FWUpdate.Tests
             Assert.False(info.IsEnabled);
 
             Assert.StartsWith("Unable to connect to instrument: ", Throws(() => new FWUpdate().Connect("no-such-instrument.invalid")));
+            standIn.Dispose();
+            Assert.Contains("refused", Throws(() => new FWUpdate().Connect(Address)));
         }
 
         [Fact]
