@@ -16,8 +16,8 @@ namespace Keysight.FWUpdate
         UpdateMethod updateMethod;
         /// <summary>
         /// Strips one leading zero unless it comes before a dot, so "09.1" compares as "9.1" but
-        /// "0.5" stays as it is. The comparison is case-insensitive ordinal-style string ordering,
-        /// not numeric. A positive result means newRev sorts after oldRev.
+        /// "0.5" stays as it is. Dotted numbers compare as versions, so "2.10" is after "2.9"; any
+        /// other form compares as text, ignoring case. A positive result means newRev is newer.
         /// </summary>
         public override int CompareRev(string oldRev, string newRev, string idnString)
         {
@@ -35,6 +35,8 @@ namespace Keysight.FWUpdate
                     newRev = newRev.Substring(1);
                 }
             }
+            Version newVersion, oldVersion;
+            if (Version.TryParse(newRev, out newVersion) && Version.TryParse(oldRev, out oldVersion)) { return newVersion.CompareTo(oldVersion); }
             return String.Compare(newRev, oldRev, true);
         }
 

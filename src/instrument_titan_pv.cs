@@ -67,7 +67,9 @@ namespace Keysight.FWUpdate
                 oldRev = oldRev.Substring(1);
             }
 
-            // Ordinal text comparison, not numeric: "10.0" sorts before "9.0".
+            // Dotted numbers compare as versions, so "10.0" is after "9.0"; any other form as text.
+            Version newVersion, oldVersion;
+            if (Version.TryParse(newRev, out newVersion) && Version.TryParse(oldRev, out oldVersion)) { return newVersion.CompareTo(oldVersion); }
             return String.Compare(newRev, oldRev, StringComparison.OrdinalIgnoreCase);
         }
 

@@ -89,7 +89,7 @@ namespace Keysight.FWUpdate.Tests
             var update = new FWUpdate();
             update.LoadFirmwarePackage(packages.Upd("2.0.0", "RP7978A", "RP7979A"));
 
-            foreach (var (revision, expected) in new[] { ("1.0.0", CompareReturn.NEWER), ("2.0.0", CompareReturn.SAME), ("3.0.0", CompareReturn.OLDER) })
+            foreach (var (revision, expected) in new[] { ("1.0.0", CompareReturn.NEWER), ("2.0.0", CompareReturn.SAME), ("3.0.0", CompareReturn.OLDER), ("10.0.0", CompareReturn.OLDER) })
             {
                 standIn.Revision = revision;
                 update.ConnectInstrument(Address);
