@@ -538,7 +538,8 @@ namespace Keysight.FWUpdate
 
 		/// <summary>
 		/// Loops because NetworkStream.Read can return fewer bytes than asked for. Each pass asks
-		/// only for what is left, so the total never goes over readCount.
+		/// only for what is left, so the total never goes over readCount. A pass that reads nothing
+		/// means the instrument closed the connection, and throws.
 		/// </summary>
 		protected Byte[] ReadSocketBinary(int readCount)
 		{
@@ -546,7 +547,12 @@ namespace Keysight.FWUpdate
 			int dataReadTotal = 0;
 			do
 			{
-				dataReadTotal += socketStream.Read(bytes, dataReadTotal, (bytes.Length - dataReadTotal));
+				int dataRead = socketStream.Read(bytes, dataReadTotal, (bytes.Length - dataReadTotal));
+				if (dataRead == 0 && readCount > 0)
+				{
+					throw new Exception("Device Connection Has Been Lost!");
+				}
+				dataReadTotal += dataRead;
 			} while (dataReadTotal < readCount);  //loop until we've read the right amount of bytes (but no more)...
 
 			if (dataReadTotal != readCount)
