@@ -107,6 +107,7 @@ namespace Keysight.FWUpdate
 									else
 										return false;
 								}
+								success = true;
 								break;
                             }
                             else if (resourceCount == 1)
@@ -118,6 +119,17 @@ namespace Keysight.FWUpdate
 									return false;
 							}
 						}
+
+                        // A single resource that does not match leaves the loop above unrun.
+                        if (!success)
+                        {
+                            visa32.viClose(resourceManager);
+							if (ThrowExceptions)
+								throw new Exception(String.Format("Unable to connect to {0}.", resourceDescriptor));
+							else
+								return false;
+						}
+                        visa32.viClose(findListHandle);
                     }
                 }
 				//End Keysight DSO9000 fix
