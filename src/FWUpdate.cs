@@ -527,10 +527,10 @@ namespace Keysight.FWUpdate
             //Which update method?
             if (UpdateMethod == UpdateMethod.LAN)
             {
-                    // Only LAN is carried out here; with any other method nothing is sent and the
-                    // checks below still run.
+                    // Only LAN is carried out here; any other method fails and keeps the package.
                     instrument.UpdateViaLAN(BuildXmlPath, NkPath);
             }
+            else { throw new Exception("This instrument can not be updated from a USB folder. Connect it with ConnectInstrument to update it over LAN."); }
             //If update failed, throw and exit
             if (UpdateFailed) { throw new Exception(string.Format("Update failed: {0}", UpdateFailedText)); }
 
