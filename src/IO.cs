@@ -391,12 +391,12 @@ namespace Keysight.FWUpdate
                     {
                         //NI VISA doesn't do well with high byte #:
                         int prevTimeout = visaIO.Timeout;
-                        // Raises the VISA timeout to 15 s for the write. If the write throws, the
-                        // earlier timeout is not put back.
+                        // Raises the VISA timeout to 15 s for the write, and puts the earlier one back
+                        // even when the write throws.
                         visaIO.Timeout = 15000;
 
-                        visaIO.Write(ref data, data.Length);
-                        visaIO.Timeout = prevTimeout;
+                        try { visaIO.Write(ref data, data.Length); }
+                        finally { visaIO.Timeout = prevTimeout; }
                     }
                     else if (Info.Library == IOLibrary.Sockets)
                     {
@@ -763,8 +763,8 @@ namespace Keysight.FWUpdate
 				// Keep track of file copy status...
 				int dataread = 0;
 				// Integer division before the cast. For example, a 10000-byte file gives 4, and
-				// with 5 chunks the reports run 0, 25, 50, 75, 100.
-				double loadCount = file.Length / bufferSize;
+				// with 5 chunks the reports run 0, 25, 50, 75, 100. A file under one chunk counts 1.
+				double loadCount = Math.Max(file.Length / bufferSize, 1);
 				int loadCountElapsed = 0;
 
 				dataread = file.Read(buffer, 0, bufferSize);

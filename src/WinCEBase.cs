@@ -238,9 +238,8 @@ namespace Keysight.FWUpdate
 
                 int bufferChunkKbytes = 1024 * 50; //50K
                 byte[] streamedBytes = new byte[bufferChunkKbytes];
-                // Integer division again: an image smaller than 50 KB gives a goal of 0, and the
-                // percent then comes out as NaN or infinity cast to int.
-                double progressGoal = (nk.Length / bufferChunkKbytes);
+                // Integer division again; an image smaller than 50 KB counts as one chunk.
+                double progressGoal = Math.Max(nk.Length / bufferChunkKbytes, 1);
                 int progressIterator = 0;
                 do
                 {
