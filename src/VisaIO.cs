@@ -233,9 +233,8 @@ namespace Keysight.FWUpdate
 		        throw new Exception(String.Format("Error reading from instrument: viError = {0}", viError));
 		    }
 
-			// Decodes the whole buffer and then cuts it to readbytecount. A short read therefore
-			// drops the zero bytes left in the unused part of the buffer.
-			String str = System.Text.Encoding.Default.GetString(rxBuffer).Substring(0, readbytecount);
+			// Decodes only the readbytecount bytes read, so the unused part of the buffer is left out.
+			String str = System.Text.Encoding.Default.GetString(rxBuffer, 0, readbytecount);
 			return str;
         }
 
