@@ -72,9 +72,10 @@ namespace Keysight.FWUpdate {
                 throw new InvalidDataException("Build description block size exceeds the package size.");
             }
             byte[] data = new byte[length];
-            while (sourceStream.Position < length) {
-                bytesCount = bytesCount + sourceStream.Read(data, 0, data.Length);
-                destStream.Write(data, 0, data.Length);
+            while (bytesCount < length) {
+                int read = sourceStream.Read(data, 0, (int)(length - bytesCount));
+                bytesCount = bytesCount + read;
+                destStream.Write(data, 0, read);
             }
         }
     }
