@@ -152,9 +152,9 @@ namespace Keysight.FWUpdate
             OutputState = -1;
             RebootsAfterUpdate = true;
             IsValid = false;
-            IpAddressEditable = "";
-            // These start as null rather than "" so they match the null read-only values under the
-            // ?. comparisons in CheckIfUserChangedSettings.
+            // The Editable addresses start as null rather than "" so they match the null read-only
+            // values under the ?. comparisons in CheckIfUserChangedSettings.
+            IpAddressEditable = null;
             SubnetMaskEditable = null;
             GatewayEditable = null;
             DNSEditable = null;
