@@ -373,8 +373,9 @@ namespace Keysight.FWUpdate
             // could throw here.
             connectionAddress = connectionAddress.Trim();
 
-            //Default to no calibration lock
+            //Default to no calibration lock and no recovery image
             IsInstrumentLocked = false;
+            IsRecoveryImage = false;
 
             //Try to connect
             try

@@ -115,6 +115,11 @@ namespace Keysight.FWUpdate.Tests
             update.ConnectInstrument(Address);
             Assert.True(update.IsRecoveryImage);
             Assert.Equal("Corrupt", update.InstrumentInfo.FirmwareRevision);
+
+            standIn.RecoveryImage = false;
+            update.ConnectInstrument(Address);
+            Assert.False(update.IsRecoveryImage);
+            Assert.Equal(standIn.Revision, update.InstrumentInfo.FirmwareRevision);
         }
 
         [Fact]
