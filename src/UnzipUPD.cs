@@ -10,7 +10,7 @@ namespace Keysight.FWUpdate {
         public static void doUnzip(string filename, string NkPath, string BuildXmlPath) {
             FileStream compressedFileStream = null;
             FileStream buildXmlFileStream = null;
-            FileStream nkODFileStream = null;
+            FileStream nkFileStream = null;
             BinaryReader binReader = null;
             GZipStream gzStream = null;
 
@@ -20,7 +20,7 @@ namespace Keysight.FWUpdate {
                 // Both output files are created or truncated before the package is read, so a bad
                 // package still leaves them behind.
                 buildXmlFileStream = new FileStream(BuildXmlPath, FileMode.Create, FileAccess.Write);
-                nkODFileStream = new FileStream(NkPath, FileMode.Create, FileAccess.Write);
+                nkFileStream = new FileStream(NkPath, FileMode.Create, FileAccess.Write);
 
                 binReader = new BinaryReader(compressedFileStream);
 
@@ -32,16 +32,14 @@ namespace Keysight.FWUpdate {
                 long binaryBlockSize = binReader.ReadInt64();
                 WriteToFile(compressedFileStream, buildXmlFileStream, binaryBlockSize);
 
-                _ = compressedFileStream.Length;
-                _ = compressedFileStream.Position;
-                int gzBufferReadinMB;
+                int gzBytesRead;
                 byte[] gzBuffer = new byte[32768];
                 do {
                     // A zero-byte read marks the end of the gzip data; writing zero bytes on that
                     // pass is harmless.
-                    gzBufferReadinMB = gzStream.Read(gzBuffer, 0, 32768);
-                    nkODFileStream.Write(gzBuffer, 0, gzBufferReadinMB);
-                } while (gzBufferReadinMB != 0);
+                    gzBytesRead = gzStream.Read(gzBuffer, 0, gzBuffer.Length);
+                    nkFileStream.Write(gzBuffer, 0, gzBytesRead);
+                } while (gzBytesRead != 0);
             }
             finally {
                 if (binReader != null) binReader.Close();
@@ -57,9 +55,9 @@ namespace Keysight.FWUpdate {
                     buildXmlFileStream.Dispose();
                     buildXmlFileStream.Close();
                 }
-                if (nkODFileStream != null) {
-                    nkODFileStream.Dispose();
-                    nkODFileStream.Close();
+                if (nkFileStream != null) {
+                    nkFileStream.Dispose();
+                    nkFileStream.Close();
                 }
             }
         }
