@@ -173,10 +173,10 @@ namespace Keysight.FWUpdate
         {
             get
             {
-                byte bole;
+                byte sendEnd;
                 // VISA reports this attribute as a byte, and any nonzero value counts as true.
-                visa32.viGetAttribute(session, VisaAttributes.VI_ATTR_SEND_END_EN, out bole);
-                return Convert.ToBoolean(bole);
+                visa32.viGetAttribute(session, VisaAttributes.VI_ATTR_SEND_END_EN, out sendEnd);
+                return Convert.ToBoolean(sendEnd);
             }
             set { visa32.viSetAttribute(session, VisaAttributes.VI_ATTR_SEND_END_EN, Convert.ToByte(value)); }
         }
@@ -234,8 +234,7 @@ namespace Keysight.FWUpdate
 		    }
 
 			// Decodes only the readbytecount bytes read, so the unused part of the buffer is left out.
-			String str = System.Text.Encoding.Default.GetString(rxBuffer, 0, readbytecount);
-			return str;
+			return System.Text.Encoding.Default.GetString(rxBuffer, 0, readbytecount);
         }
 
 		public void WriteString(String cmd)
