@@ -14,8 +14,8 @@ namespace Keysight.FWUpdate
         private string _ipAddressEditable;
         private string _subnetMaskEditable;
         private string _gatewayEditable;
-        private string _dNSEditable;
-        private string _dHCPEditable;
+        private string _dnsEditable;
+        private string _dhcpEditable;
         private string _firmwareRevision;
         private bool _isEnabled;
 
@@ -97,11 +97,11 @@ namespace Keysight.FWUpdate
         {
             get
             {
-                return _dNSEditable;
+                return _dnsEditable;
             }
             set
             {
-                _dNSEditable = value;
+                _dnsEditable = value;
                 OnPropertyChanged("DNSEditable");
             }
         }
@@ -114,11 +114,11 @@ namespace Keysight.FWUpdate
         {
             get
             {
-                return _dHCPEditable;
+                return _dhcpEditable;
             }
             set
             {
-                _dHCPEditable = value;
+                _dhcpEditable = value;
                 // IsEnabled is updated before this property's own notification, so bindings see
                 // both changes together.
                 if (DHCPEditable == "1")      //disable if dhcp = 1
