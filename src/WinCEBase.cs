@@ -102,15 +102,15 @@ namespace Keysight.FWUpdate
             int bufferChunkKB = 1024 * 100;
             byte[] buffer = new byte[bufferChunkKB];
 
-            int progressIterator2 = 0;
-            using (FileStream fStream1 = new FileStream(sourcePath, FileMode.Open, FileAccess.Read))
+            int progressIterator = 0;
+            using (FileStream fStreamSource = new FileStream(sourcePath, FileMode.Open, FileAccess.Read))
             {
                 // Integer division: a 250 KB file gives a goal of 2, so the reported percent can
                 // go above 100 on the last partial chunk.
-                double progressGoal = (fStream1.Length / bufferChunkKB);
-                if ((int)progressGoal == 0)
+                double progressGoal = (fStreamSource.Length / bufferChunkKB);
+                if (progressGoal == 0)
                 {
-                    progressIterator2 = 1;
+                    progressIterator = 1;
                     progressGoal = 1;
                 }
                 // CreateNew throws if the destination already exists, so earlier copies are never
@@ -118,10 +118,10 @@ namespace Keysight.FWUpdate
                 using (FileStream fStreamDest = new FileStream(destinationPath, FileMode.CreateNew, FileAccess.Write))
                 {
                     int i = 0;
-                    while((i = fStream1.Read(buffer, 0, buffer.Length)) > 0)
+                    while((i = fStreamSource.Read(buffer, 0, buffer.Length)) > 0)
                     {
-                        StatusDelegate?.Invoke(progressString, (int)((double)(progressIterator2 / progressGoal) * 100), io.Info.IP);
-                        progressIterator2++;
+                        StatusDelegate?.Invoke(progressString, (int)((progressIterator / progressGoal) * 100), io.Info.IP);
+                        progressIterator++;
                         fStreamDest.Write(buffer, 0, i);
                     }
                 }
@@ -243,7 +243,7 @@ namespace Keysight.FWUpdate
                 int progressIterator = 0;
                 do
                 {
-                    StatusDelegate?.Invoke("Copying files...", (int)((double)(progressIterator / progressGoal) * 100), io.Info.IP);
+                    StatusDelegate?.Invoke("Copying files...", (int)((progressIterator / progressGoal) * 100), io.Info.IP);
                     progressIterator++;
                     try
                     {
