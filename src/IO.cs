@@ -772,7 +772,7 @@ namespace Keysight.FWUpdate
 				{
 					// Progress is reported before each chunk is sent, so every report shows the
 					// chunks already written.
-					if (StatusDelegate != null) StatusDelegate("Copying...", (int)(((double)loadCountElapsed / (double)loadCount) * 100), Info.IP);
+					if (StatusDelegate != null) StatusDelegate("Copying...", (int)((loadCountElapsed / loadCount) * 100), Info.IP);
 					loadCountElapsed += 1;
 
 					requestStream.Write(buffer, 0, dataread);		//send a chunk
