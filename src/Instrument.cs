@@ -92,74 +92,69 @@ namespace Keysight.FWUpdate
         /// leaving the earlier field values in place.
         /// </summary>
         public string IDNHandshake()
-        { 
+        {
+            //disconnect if we already have a connection
+            if (io != null)
             {
+                if (io.IsConnected)
                 {
-                    //disconnect if we already have a connection
-                    if (io != null)
-                    {
-                        if (io.IsConnected)
-                        {
-                            io.Close();
-                        }
-                    }
-
-                    // A fresh IO is created on every handshake, so an earlier handle is never
-                    // reused even if it was not connected.
-                    io = new IO();
-                    //Connect to the instrument and get the *idn? response.  This is our test of the connection
-                    info.ConnectTimeoutMS = connectTimeoutMS;
-                    // The timeouts are copied again here because the sockets Connect overload does
-                    // not set them on its new ConnectionInfo.
-                    info.ReceiveTimeoutMS = timeoutMS;
-                    io.Connect(info);
-
-                    // The device is cleared before the first query so leftover output from an
-                    // earlier session is not read as the *IDN? reply.
-                    io.DeviceClear();
-
-                    string resp = io.Query("*IDN?");
-                    idnString = resp;
-                    if (string.IsNullOrWhiteSpace(idnString))
-                    {
-                        throw new Exception("Invalid identification string returned from instrument");
-                    }
-
-                    // *IDN? must have at least four comma-separated fields: company, model, serial
-                    // and revision. Fewer throws even when the reply is not blank.
-                    string[] ary = resp.Split(',');
-                    if (ary.Length < 4)
-                    {
-                        throw new Exception("Invalid identification string returned from instrument");
-                    }
-
-                    company = ary[0];
-                    model = ary[1];
-                    serial = ary[2];
-                    // Only the part before the first dash is kept. For example, "A.01.02-B.03"
-                    // gives fwRev "A.01.02".
-                    if (ary[3].Contains("-"))
-                    {
-                        fwRev = ary[3].Split('-')[0];
-                    }
-                    else
-                    {
-                        fwRev = ary[3];
-                    }
-                    macAddress = io.Query("SYSTem:COMMunicate:LAN:MAC?");
-                    // The instrument returns addresses in double quotes, and these are removed
-                    // before parsing. IPAddress.Parse throws on anything that is still not an
-                    // address, and that aborts the handshake.
-                    ipAddress = System.Net.IPAddress.Parse(io.Query("SYSTem:COMMunicate:LAN:IPADdress?").Replace("\"", ""));
-                    subnetMask = System.Net.IPAddress.Parse(io.Query("SYSTem:COMMunicate:LAN:SMASK?").Replace("\"", ""));
-                    gateway = System.Net.IPAddress.Parse(io.Query("SYSTem:COMMunicate:LAN:GATEway?").Replace("\"", ""));
-                    dns = System.Net.IPAddress.Parse(io.Query("SYSTem:COMMunicate:LAN:DNS?").Replace("\"", ""));
-                    dhcp = io.Query("SYSTem:COMMunicate:LAN:DHCP?");
-                    // Convert.ToInt32 throws if the OUTPut? reply is not an integer.
-                    outputState = Convert.ToInt32(io.Query("OUTPut?"));
-                    return model;
+                    io.Close();
                 }
             }
+
+            // A fresh IO is created on every handshake, so an earlier handle is never
+            // reused even if it was not connected.
+            io = new IO();
+            //Connect to the instrument and get the *idn? response.  This is our test of the connection
+            info.ConnectTimeoutMS = connectTimeoutMS;
+            // The timeouts are copied again here because the sockets Connect overload does
+            // not set them on its new ConnectionInfo.
+            info.ReceiveTimeoutMS = timeoutMS;
+            io.Connect(info);
+
+            // The device is cleared before the first query so leftover output from an
+            // earlier session is not read as the *IDN? reply.
+            io.DeviceClear();
+
+            idnString = io.Query("*IDN?");
+            if (string.IsNullOrWhiteSpace(idnString))
+            {
+                throw new Exception("Invalid identification string returned from instrument");
+            }
+
+            // *IDN? must have at least four comma-separated fields: company, model, serial
+            // and revision. Fewer throws even when the reply is not blank.
+            string[] ary = idnString.Split(',');
+            if (ary.Length < 4)
+            {
+                throw new Exception("Invalid identification string returned from instrument");
+            }
+
+            company = ary[0];
+            model = ary[1];
+            serial = ary[2];
+            // Only the part before the first dash is kept. For example, "A.01.02-B.03"
+            // gives fwRev "A.01.02".
+            if (ary[3].Contains("-"))
+            {
+                fwRev = ary[3].Split('-')[0];
+            }
+            else
+            {
+                fwRev = ary[3];
+            }
+            macAddress = io.Query("SYSTem:COMMunicate:LAN:MAC?");
+            // The instrument returns addresses in double quotes, and these are removed
+            // before parsing. IPAddress.Parse throws on anything that is still not an
+            // address, and that aborts the handshake.
+            ipAddress = System.Net.IPAddress.Parse(io.Query("SYSTem:COMMunicate:LAN:IPADdress?").Replace("\"", ""));
+            subnetMask = System.Net.IPAddress.Parse(io.Query("SYSTem:COMMunicate:LAN:SMASK?").Replace("\"", ""));
+            gateway = System.Net.IPAddress.Parse(io.Query("SYSTem:COMMunicate:LAN:GATEway?").Replace("\"", ""));
+            dns = System.Net.IPAddress.Parse(io.Query("SYSTem:COMMunicate:LAN:DNS?").Replace("\"", ""));
+            dhcp = io.Query("SYSTem:COMMunicate:LAN:DHCP?");
+            // Convert.ToInt32 throws if the OUTPut? reply is not an integer.
+            outputState = Convert.ToInt32(io.Query("OUTPut?"));
+            return model;
         }
 
         /// <summary>
