@@ -290,13 +290,9 @@ namespace Keysight.FWUpdate
                 if ((iDrive.DriveType == DriveType.Removable) && (driveName.Equals(iDrive.Name))) { driveOk = true; break; }
             }
 
-            // The braced block after this check is not part of the if; it runs whenever no
-            // exception was thrown.
             if (!driveOk) { throw new Exception("The given removeable drive was not found."); }
-            {
-                UpdateMethod = UpdateMethod.USBFOLDER;
-                UsbDrive = usbDrive;
-            }
+            UpdateMethod = UpdateMethod.USBFOLDER;
+            UsbDrive = usbDrive;
         }
 
         /// <summary>
