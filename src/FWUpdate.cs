@@ -302,7 +302,7 @@ namespace Keysight.FWUpdate
         public void Connect(string connectionAddress)
         {
             //Create a basic instrument
-            instrument = (Instrument)Activator.CreateInstance(typeof(TitanPv));
+            instrument = new TitanPv();
             //Try to connect
             try
             {
